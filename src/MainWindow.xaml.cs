@@ -178,7 +178,8 @@ namespace ScanServerManager
                     System.Windows.Application.Current.Shutdown();
                     return;
                 }
-                // The log reader is restarted before the service so it picks up the new settings.
+                // The log reader and the file monitor are restarted before the service so they
+                // pick up the new settings, the monitor watching the new save folder.
                 // The service restart itself runs off the UI thread.
                 StartFileMonitor();
                 Thread t = new Thread(new ThreadStart(RestartService));
@@ -261,21 +262,26 @@ namespace ScanServerManager
 
         void StartFileMonitor()
         {
-            // Stops any running reader and waits for it to exit before starting a new one, so at
-            // most one reader thread uses ftpMonitor at a time. This blocks the caller until the
-            // old thread ends.
+            // Stops the running log reader and file monitor, which share bQuit, and waits for both
+            // to exit before starting new ones, so at most one of each uses ftpMonitor at a time.
+            // This blocks the caller until the old threads end.
             ftpMonitor.bQuit = true;
-            while ((t_LogReader != null) && (t_LogReader.IsAlive))
+            while (((t_LogReader != null) && (t_LogReader.IsAlive)) || ((t_ftpMonitor != null) && (t_ftpMonitor.IsAlive)))
             {
                 Thread.Sleep(100);
             }
-            // The flag must be cleared only after the old thread is gone. Otherwise the old thread
-            // would never see the stop request.
+            // The flag must be cleared only after the old threads are gone. Otherwise an old
+            // thread would never see the stop request.
             ftpMonitor.bQuit = false;
+            ftpMonitor.m_RootPath = m_sfc.SavePath;
 
             t_LogReader = new Thread(new ThreadStart(ftpMonitor.trLogReader));
             t_LogReader.IsBackground = true;
             t_LogReader.Start();
+
+            t_ftpMonitor = new Thread(new ThreadStart(ftpMonitor.trMonitorFiles));
+            t_ftpMonitor.IsBackground = true;
+            t_ftpMonitor.Start();
         }
 
         void StartService()
@@ -350,9 +356,6 @@ namespace ScanServerManager
                     ServiceControllerStatus status = serviceController.Status;
                     serviceController.Close();
 
-                    // serviceStatus starts as Stopped. If the service is already stopped at
-                    // launch, no change is seen and the header text stays empty until the first
-                    // transition.
                     if (serviceStatus != status)
                     {
                         serviceStatus = status;

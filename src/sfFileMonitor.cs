@@ -90,7 +90,7 @@ namespace ScanServerManager
                     {
                         foreach (clFileInfo ff in nf2)
                         {
-                            AppLog.AddLog(MethodInfo.GetCurrentMethod().Name, "");
+                            AppLog.AddLog(MethodInfo.GetCurrentMethod().Name, ff.ToString());
                         }
                     }
                 }
