@@ -32,7 +32,10 @@ namespace ScanServerManager
         private bool isMaximumSize;
 
         private string serviceName = "EPSmartSecureScanUtilSvc_FTP";
-        private ServiceControllerStatus serviceStatus = ServiceControllerStatus.Stopped;
+        /// <summary>
+        /// Starts at 0, a value that no poll returns, so the first poll always shows the status.
+        /// </summary>
+        private ServiceControllerStatus serviceStatus = 0;
        
         /// <summary>
         /// Settings loaded from the encrypted file. LoadConfig always replaces it with a new
