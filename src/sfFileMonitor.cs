@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
 using System.IO;
+using System.Text;
 using System.Threading;
 using System.Windows;
 
@@ -207,14 +208,36 @@ namespace ScanServerManager
         }
 
         /// <summary>
+        /// Returns the next line that the server has finished writing, without its line break, or
+        /// null when none is complete yet. A part read up to the end of the data is kept in
+        /// pending and completed on a later pass.
+        /// </summary>
+        private string ReadFullLine(StreamReader reader, StringBuilder pending)
+        {
+            int c;
+            while ((c = reader.Read()) >= 0)
+            {
+                if (c == '\n')
+                {
+                    string line = pending.ToString().TrimEnd('\r');
+                    pending.Clear();
+                    return line;
+                }
+                pending.Append((char)c);
+            }
+
+            return null;
+        }
+
+        /// <summary>
         /// Follows four daily logs named yyyyMMdd plus _ff, _fd, _sf or _sd in m_LogPath. Each
         /// reader keeps its position, so every pass reads only text appended since the last one.
         /// </summary>
         public void trLogReader()
         {
             // Only entries stamped after these times are forwarded, so lines already in a log when
-            // it is first opened are read past silently. After each pass the value moves to that
-            // pass's start time.
+            // the reader starts are read past silently. The times stay fixed, so a line that a pass
+            // did not reach, or that the server wrote late, is still forwarded on a later pass.
             DateTime logtime1 = DateTime.Now;
             DateTime logtime2 = logtime1;
             DateTime logtime3 = logtime1;
@@ -228,6 +251,11 @@ namespace ScanServerManager
             StreamReader log2 = null;
             StreamReader log3 = null;
             StreamReader log4 = null;
+            // The part of a line that the server has not finished writing yet, one per reader.
+            StringBuilder pending1 = new StringBuilder();
+            StringBuilder pending2 = new StringBuilder();
+            StringBuilder pending3 = new StringBuilder();
+            StringBuilder pending4 = new StringBuilder();
 
             DateTime stLog = DateTime.Now;
             string s_LogDate = stLog.ToString("yyyyMMdd");
@@ -347,6 +375,7 @@ namespace ScanServerManager
                         fs1 = new FileStream(path1, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         if (fs1 != null)
                             log1 = new StreamReader(fs1);
+                        pending1.Clear();
 
                         Thread.Sleep(1);
                         if (bQuit)
@@ -358,6 +387,7 @@ namespace ScanServerManager
                         fs2 = new FileStream(path2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         if (fs2 != null)
                             log2 = new StreamReader(fs2);
+                        pending2.Clear();
 
                         Thread.Sleep(1);
                         if (bQuit)
@@ -369,6 +399,7 @@ namespace ScanServerManager
                         fs3 = new FileStream(path3, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         if (fs3 != null)
                             log3 = new StreamReader(fs3);
+                        pending3.Clear();
 
                         Thread.Sleep(1);
                         if (bQuit)
@@ -380,6 +411,7 @@ namespace ScanServerManager
                         fs4 = new FileStream(path4, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
                         if (fs4 != null)
                             log4 = new StreamReader(fs4);
+                        pending4.Clear();
 
                         Thread.Sleep(1);
                         if (bQuit)
@@ -401,11 +433,11 @@ namespace ScanServerManager
                 {
                     if (log1 != null)
                     {
-                        // Stops at the end of written data (ReadLine returns null) or at the first
-                        // line ParseLog rejects. The reader's position is kept either way.
+                        // Stops at the end of whole lines (ReadFullLine returns null) or at the
+                        // first line ParseLog rejects. The reader's position is kept either way.
                         do
                         {
-                            string ls = log1.ReadLine();
+                            string ls = ReadFullLine(log1, pending1);
 
                             clLog l2 = ParseLog(ls);
                             if (l2 == null)
@@ -420,7 +452,6 @@ namespace ScanServerManager
                             Thread.Sleep(1);
                         } while (!bQuit);
 
-                        logtime1 = curDate;
                         // Leaves the outer loop and goes straight to the final cleanup.
                         if (bQuit)
                             break;
@@ -437,7 +468,7 @@ namespace ScanServerManager
                     {
                         do
                         {
-                            String ls = log2.ReadLine();
+                            String ls = ReadFullLine(log2, pending2);
                             clLog l2 = ParseLog(ls);
                             if (l2 == null)
                                 break;
@@ -450,7 +481,6 @@ namespace ScanServerManager
                             Thread.Sleep(1);
                         } while (!bQuit);
 
-                        logtime2 = curDate;
                         if (bQuit)
                             break;
                     }
@@ -467,7 +497,7 @@ namespace ScanServerManager
                     {
                         do
                         {
-                            string ls = log3.ReadLine();
+                            string ls = ReadFullLine(log3, pending3);
 
                             clLog l2 = ParseLog(ls);
                             if (l2 == null)
@@ -481,7 +511,6 @@ namespace ScanServerManager
                             Thread.Sleep(1);
                         } while (!bQuit);
 
-                        logtime3 = curDate;
                         if (bQuit)
                             break;
                     }
@@ -497,7 +526,7 @@ namespace ScanServerManager
                     {
                         do
                         {
-                            string ls = log4.ReadLine();
+                            string ls = ReadFullLine(log4, pending4);
 
                             clLog l2 = ParseLog(ls);
                             if (l2 == null)
@@ -511,7 +540,6 @@ namespace ScanServerManager
                             Thread.Sleep(1);
                         } while (!bQuit);
 
-                        logtime4 = curDate;
                         if (bQuit)
                             break;
                     }
