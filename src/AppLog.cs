@@ -38,15 +38,19 @@ namespace ScanServerManager
 
         public static void CloseLogFile()
         {
-            if (m_Logfs1 != null)
+            lock (Sync_AddLog)
             {
-                try
+                if (m_Logfs1 != null)
                 {
-                    m_Logfs1.Close();
-                }
-                catch (System.Exception e)
-                {
-                    Trace.WriteLine("CloseLogFile Exception:" + e.Message);
+                    try
+                    {
+                        m_Logfs1.Close();
+                    }
+                    catch (System.Exception e)
+                    {
+                        Trace.WriteLine("CloseLogFile Exception:" + e.Message);
+                    }
+                    m_Logfs1 = null;
                 }
             }
         }
@@ -84,6 +88,8 @@ namespace ScanServerManager
                     {
                         m_Logfs1.Flush();
                         m_Logfs1.Close();
+                        // Cleared first, so a failed open is tried again on the next call.
+                        m_Logfs1 = null;
                         m_Logfs1 = System.IO.File.Open(m_LogPath + cur_logfile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                         m_CurLogFile = cur_logfile;
                     }
