@@ -293,9 +293,10 @@ namespace ScanServerManager
             {
                 // All failures, such as the service not being installed, already running, or
                 // missing rights, are only logged. The button gives no other feedback.
-                ServiceController serviceController = new ServiceController(serviceName);
-                serviceController.Start();
-                serviceController.Close();
+                using (ServiceController serviceController = new ServiceController(serviceName))
+                {
+                    serviceController.Start();
+                }
             }
             catch (Exception exp)
             {
@@ -308,9 +309,10 @@ namespace ScanServerManager
         {
             try
             {
-                ServiceController serviceController = new ServiceController(serviceName);
-                serviceController.Stop();
-                serviceController.Close();
+                using (ServiceController serviceController = new ServiceController(serviceName))
+                {
+                    serviceController.Stop();
+                }
             }
             catch (Exception exp)
             {
@@ -355,9 +357,11 @@ namespace ScanServerManager
             {
                 try
                 {
-                    ServiceController serviceController = new ServiceController(serviceName);
-                    ServiceControllerStatus status = serviceController.Status;
-                    serviceController.Close();
+                    ServiceControllerStatus status;
+                    using (ServiceController serviceController = new ServiceController(serviceName))
+                    {
+                        status = serviceController.Status;
+                    }
 
                     if (serviceStatus != status)
                     {
