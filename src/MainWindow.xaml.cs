@@ -676,12 +676,15 @@ namespace ScanServerManager
                     m_sfc.IPAddr = "";
                 }
 
-                // SFTP is not editable in the form and is always reset to 22. The default of 21
-                // for FTP is overwritten by TryParse, which yields 0 on non-numeric input.
+                // SFTP is not editable in the form and is always reset to 22. Non-numeric FTP
+                // input falls back to the default of 21.
                 int port_ftp = 21;
                 int port_sftp = 22;
 
-                Int32.TryParse(tb_PortNumber_ftp.Text, out port_ftp);
+                if (!Int32.TryParse(tb_PortNumber_ftp.Text, out port_ftp))
+                {
+                    port_ftp = 21;
+                }
                 if (m_sfc.FTPPort != port_ftp)
                 {
                     isDiff = true;
@@ -752,7 +755,10 @@ namespace ScanServerManager
                 int port_ftp = 21;
                 int port_sftp = 22;
 
-                Int32.TryParse(tb_PortNumber_ftp.Text, out port_ftp);
+                if (!Int32.TryParse(tb_PortNumber_ftp.Text, out port_ftp))
+                {
+                    port_ftp = 21;
+                }
                 m_sfc.FTPPort = port_ftp;
                 m_sfc.SFTPPort = port_sftp;
                 m_sfc.IsAnonymous = chk_Anonymous.IsChecked == true;
