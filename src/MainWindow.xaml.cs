@@ -175,7 +175,12 @@ namespace ScanServerManager
             {
                 // SaveConfig reads the form controls again rather than using conf. It must
                 // therefore run before anything resets those controls.
-                SaveConfig();
+                // A failed save neither ends install mode nor restarts anything with unsaved
+                // settings.
+                if (!SaveConfig())
+                {
+                    return;
+                }
                 if(isInstalling)
                 {
                     System.Windows.Application.Current.Shutdown();
@@ -738,7 +743,10 @@ namespace ScanServerManager
             return null;
         }
 
-        private void SaveConfig()
+        /// <summary>
+        /// Returns false, after logging the error, when the settings could not be written.
+        /// </summary>
+        private bool SaveConfig()
         {
             try
             {
@@ -798,9 +806,12 @@ namespace ScanServerManager
 
                 File.WriteAllBytes(AppDomain.CurrentDomain.BaseDirectory + "\\ScanServerUtil.cfg", mstream.ToArray());
                 mstream.Close();
+                return true;
             }
-            catch (Exception)
+            catch (Exception exp)
             {
+                AppLog.AddLog(MethodBase.GetCurrentMethod().Name, exp.Message);
+                return false;
             }
         }
 
