@@ -533,7 +533,9 @@ namespace ScanServerManager
             }
             else
             {
-                Dispatcher.Invoke(() =>
+                // Queued without waiting: StartFileMonitor, on the UI thread, waits for the log
+                // reader to end, so a reader blocked here would hang both.
+                Dispatcher.InvokeAsync(() =>
                 {
                     SetLogData(log);
                 });
