@@ -606,8 +606,8 @@ namespace ScanServerManager
                     return;
                 }
 
-                byte[] stream;
-                string Base64Decrypted;
+                byte[] decrypted;
+                string json;
 
                 byte[] buffer = File.ReadAllBytes(_cfg);
 
@@ -619,25 +619,25 @@ namespace ScanServerManager
                 }
 
                 byte[] content = new byte[buffer.Length - 128];
-                byte[] k = new byte[32];
-                byte[] i = new byte[32];
+                byte[] key = new byte[32];
+                byte[] iv = new byte[32];
 
                 // Key[n] = A[n] ^ B[32+n] and IV[n] = A[32+n] ^ B[n]. This must mirror the pairing
                 // in SaveConfig exactly, or decryption fails.
                 for (int nLoop = 0; nLoop < 32; nLoop++)
                 {
-                    k[nLoop] = (byte)(buffer[nLoop] ^ buffer[64 + nLoop + 32]);
-                    i[nLoop] = (byte)(buffer[nLoop + 32] ^ buffer[64 + nLoop]);
+                    key[nLoop] = (byte)(buffer[nLoop] ^ buffer[64 + nLoop + 32]);
+                    iv[nLoop] = (byte)(buffer[nLoop + 32] ^ buffer[64 + nLoop]);
                 }
 
                 Buffer.BlockCopy(buffer, 128, content, 0, content.Length);
                 // The IV is 32 bytes, so the cipher runs with a 256-bit block as well as a 256-bit
                 // key. The file can only be read by code using the same block size.
-                stream = AESDecrypt(content, k, i, CipherMode.CBC);
-                Base64Decrypted = Encoding.UTF8.GetString(stream);
+                decrypted = AESDecrypt(content, key, iv, CipherMode.CBC);
+                json = Encoding.UTF8.GetString(decrypted);
                 // Any decrypt or JSON failure is caught below and leaves the freshly created
                 // default m_sfc.
-                m_sfc = JsonConvert.DeserializeObject<EPSFTPUtilConfig>(Base64Decrypted);
+                m_sfc = JsonConvert.DeserializeObject<EPSFTPUtilConfig>(json);
             }
 
             catch (Exception exp)
@@ -783,27 +783,27 @@ namespace ScanServerManager
 
                 // Fresh random 64-byte blocks are generated on every save, so the file bytes
                 // differ each time even for identical settings.
-                byte[] k32 = GenerateDummyBlock(64);
-                byte[] i32 = GenerateDummyBlock(64);
+                byte[] blockA = GenerateRandomBlock(64);
+                byte[] blockB = GenerateRandomBlock(64);
 
-                byte[] Key32 = new byte[32];
-                byte[] IV32 = new byte[32];
+                byte[] key = new byte[32];
+                byte[] iv = new byte[32];
 
                 // Same pairing as LoadConfig: Key[n] = A[n] ^ B[32+n] and IV[n] = A[32+n] ^ B[n].
                 for (int nLoop = 0; nLoop < 32; nLoop++)
                 {
-                    Key32[nLoop] = (byte)(k32[nLoop] ^ i32[nLoop + 32]);
-                    IV32[nLoop] = (byte)(k32[nLoop + 32] ^ i32[nLoop]);
+                    key[nLoop] = (byte)(blockA[nLoop] ^ blockB[nLoop + 32]);
+                    iv[nLoop] = (byte)(blockA[nLoop + 32] ^ blockB[nLoop]);
                 }
 
                 byte[] config = Encoding.UTF8.GetBytes(_json);
-                byte[] EncConfig = AESEncrypt(config, Key32, IV32, CipherMode.CBC);
+                byte[] EncConfig = AESEncrypt(config, key, iv, CipherMode.CBC);
 
                 System.IO.MemoryStream mstream = new System.IO.MemoryStream();
                 // The write order A, B, ciphertext defines the 128-byte header that LoadConfig
                 // reads back.
-                mstream.Write(k32, 0, k32.Length);
-                mstream.Write(i32, 0, i32.Length);
+                mstream.Write(blockA, 0, blockA.Length);
+                mstream.Write(blockB, 0, blockB.Length);
                 mstream.Write(EncConfig, 0, EncConfig.Length);
 
                 File.WriteAllBytes(AppDomain.CurrentDomain.BaseDirectory + "\\ScanServerUtil.cfg", mstream.ToArray());
@@ -817,7 +817,7 @@ namespace ScanServerManager
             }
         }
 
-        public byte[] GenerateDummyBlock(int len)
+        public byte[] GenerateRandomBlock(int len)
         {
             byte[] _result = new byte[len];
             new RNGCryptoServiceProvider().GetBytes(_result);
