@@ -223,10 +223,9 @@ namespace ScanServerManager
 
         private void btn_SaveDetailLog_Click(object sender, RoutedEventArgs e)
         {
-            var dt = DateTime.Now;
             // Only today's detail logs are exported. The date stamp must match the names the
             // monitor writes, for example 20240131_fd.log.
-            string today = dt.ToString("yyyyMMdd");
+            string today = DateTime.Now.ToString("yyyyMMdd");
 
             string srcFtp = Path.Combine(ftpMonitor.m_LogPath, $"{today}_fd.log");
             string srcSftp = Path.Combine(ftpMonitor.m_LogPath, $"{today}_sd.log");
@@ -1244,7 +1243,7 @@ namespace ScanServerManager
         {
 
 
-            var originalSource = (StackPanel)(((Border)((TextBox)tb_SavePath).Parent).Parent);
+            var originalSource = (StackPanel)(((Border)tb_SavePath.Parent).Parent);
             var label = (TextBlock)originalSource.Children.Cast<UIElement>().FirstOrDefault(x => x.GetType() == typeof(TextBlock));
 
             if (label.Margin.Left != 0)
