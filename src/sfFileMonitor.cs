@@ -62,34 +62,34 @@ namespace ScanServerManager
                 try
                 {
                     string[] files = Directory.GetFiles(m_RootPath, "*.jpg", SearchOption.AllDirectories);
-                    // nf is the complete current listing; nf2 holds only the paths missing from
-                    // the previous snapshot.
-                    List<clFileInfo> nf = new List<clFileInfo>();
-                    List<clFileInfo> nf2 = new List<clFileInfo>();
+                    // currentFiles is the complete current listing; newFiles holds only the paths
+                    // missing from the previous snapshot.
+                    List<clFileInfo> currentFiles = new List<clFileInfo>();
+                    List<clFileInfo> newFiles = new List<clFileInfo>();
 
                     if (files != null)
                     {
                         for (int i = 0; i < files.Length; i++)
                         {
                             clFileInfo finfo = new clFileInfo(files[i]);
-                            nf.Add(finfo);
+                            currentFiles.Add(finfo);
 
                             if (!IsExist(files[i]))
-                                nf2.Add(new clFileInfo(files[i]));
+                                newFiles.Add(new clFileInfo(files[i]));
                         }
                     }
 
                     // Orders new files by creation time, then by path (clFileInfo.CompareTo), so
                     // they are handled oldest first.
-                    nf2.Sort();
+                    newFiles.Sort();
                     m_Files.Clear();
                     // The snapshot is replaced rather than merged. A deleted file drops out, and
                     // if it reappears it counts as new again.
-                    m_Files = nf;
+                    m_Files = currentFiles;
 
-                    if (nf2.Count > 0)
+                    if (newFiles.Count > 0)
                     {
-                        foreach (clFileInfo ff in nf2)
+                        foreach (clFileInfo ff in newFiles)
                         {
                             AppLog.AddLog(MethodInfo.GetCurrentMethod().Name, ff.ToString());
                         }
@@ -117,20 +117,20 @@ namespace ScanServerManager
         /// returns null for empty or non-matching input. Date is at 0-9, a space at 10, time at
         /// 11-22, a space at 23. The 27-character minimum keeps every checked index in range.
         /// </summary>
-        private clLog ParseLog(string l2)
+        private clLog ParseLog(string line)
         {
-            clLog l = null;
-            if (string.IsNullOrEmpty(l2))
-                return l;
+            clLog log = null;
+            if (string.IsNullOrEmpty(line))
+                return log;
 
             //check log
-            if (l2.Length >= (10 + 17) 
-                && l2[4] == '-' && l2[7] == '-' && l2[10] == ' '      //date
-                && l2[13] == ':' && l2[16] == ':' && l2[19] == '.' && l2[23] == ' '    //time
+            if (line.Length >= (10 + 17) 
+                && line[4] == '-' && line[7] == '-' && line[10] == ' '      //date
+                && line[13] == ':' && line[16] == ':' && line[19] == '.' && line[23] == ' '    //time
                 )
             {
                 // At most 4 parts, so spaces inside the message survive.
-                string[] arLog = l2.Split(new char[] { ' ' }, 4);
+                string[] arLog = line.Split(new char[] { ' ' }, 4);
                 if (arLog != null && arLog.Length == 4)      //date time type msg
                 {
                     int log_type = -1;
@@ -143,7 +143,6 @@ namespace ScanServerManager
                         // -1, Substring throws, and the exception leaves ParseLog.
                         int pos = arLog[3].IndexOf(' ');
                         string TransferType = arLog[3].Substring(0, pos);
-                        string FileName = "";
 
                         var log_msg = arLog[3].Substring(pos + 1, arLog[3].Length - (pos + 1));
                         // Only type 1 entries carry a size and a file name.
@@ -152,12 +151,12 @@ namespace ScanServerManager
 
                         // msg keeps the transfer type in front of the message; LogMsg is the
                         // message without it.
-                        l = new clLog() { Time = log_time, TimeStr = $"{arLog[0]}  {arLog[1]}", LogType = log_type, msg = arLog[3], CreateTime = $"{arLog[0]}  {arLog[1]}", TransferType = TransferType, FileSize = cSize, FileName = fName, LogMsg = log_msg };
+                        log = new clLog() { Time = log_time, TimeStr = $"{arLog[0]}  {arLog[1]}", LogType = log_type, msg = arLog[3], CreateTime = $"{arLog[0]}  {arLog[1]}", TransferType = TransferType, FileSize = cSize, FileName = fName, LogMsg = log_msg };
                     }
                 }
             }
 
-            return l;
+            return log;
         }
 
         /// <summary>
@@ -257,8 +256,7 @@ namespace ScanServerManager
             StringBuilder pending3 = new StringBuilder();
             StringBuilder pending4 = new StringBuilder();
 
-            DateTime stLog = DateTime.Now;
-            string s_LogDate = stLog.ToString("yyyyMMdd");
+            string s_LogDate = DateTime.Now.ToString("yyyyMMdd");
             string path1 = Path.Combine(m_LogPath, s_LogDate + "_ff.log");
             string path2 = Path.Combine(m_LogPath, s_LogDate + "_fd.log");
             string path3 = Path.Combine(m_LogPath, s_LogDate + "_sf.log");
@@ -266,8 +264,7 @@ namespace ScanServerManager
 
             while (!bQuit)
             {
-                DateTime curDate = DateTime.Now;
-                string curLogDate = curDate.ToString("yyyyMMdd");
+                string curLogDate = DateTime.Now.ToString("yyyyMMdd");
 
                 // On a change of date, all four readers are closed and the paths switch to the new
                 // day. The new files are opened once they exist.
@@ -351,7 +348,6 @@ namespace ScanServerManager
                         ;
                     }
 
-                    stLog = curDate;
                     s_LogDate = curLogDate;
                     path1 = Path.Combine(m_LogPath, s_LogDate + "_ff.log");
                     path2 = Path.Combine(m_LogPath, s_LogDate + "_fd.log");
@@ -439,14 +435,14 @@ namespace ScanServerManager
                         {
                             string ls = ReadFullLine(log1, pending1);
 
-                            clLog l2 = ParseLog(ls);
-                            if (l2 == null)
+                            clLog entry = ParseLog(ls);
+                            if (entry == null)
                                 break;
 
-                            if (l2.Time > logtime1)
+                            if (entry.Time > logtime1)
                             {
                                 // MainWnd must be set before this loop starts.
-                                MainWnd.SetLogData(l2);
+                                MainWnd.SetLogData(entry);
                             }
 
                             Thread.Sleep(1);
@@ -468,14 +464,14 @@ namespace ScanServerManager
                     {
                         do
                         {
-                            String ls = ReadFullLine(log2, pending2);
-                            clLog l2 = ParseLog(ls);
-                            if (l2 == null)
+                            string ls = ReadFullLine(log2, pending2);
+                            clLog entry = ParseLog(ls);
+                            if (entry == null)
                                 break;
 
-                            if (l2.Time > logtime2)
+                            if (entry.Time > logtime2)
                             {
-                                MainWnd.SetLogData(l2);
+                                MainWnd.SetLogData(entry);
                             }
 
                             Thread.Sleep(1);
@@ -499,13 +495,13 @@ namespace ScanServerManager
                         {
                             string ls = ReadFullLine(log3, pending3);
 
-                            clLog l2 = ParseLog(ls);
-                            if (l2 == null)
+                            clLog entry = ParseLog(ls);
+                            if (entry == null)
                                 break;
 
-                            if (l2.Time > logtime3)
+                            if (entry.Time > logtime3)
                             {
-                                MainWnd.SetLogData(l2);
+                                MainWnd.SetLogData(entry);
                             }
 
                             Thread.Sleep(1);
@@ -528,13 +524,13 @@ namespace ScanServerManager
                         {
                             string ls = ReadFullLine(log4, pending4);
 
-                            clLog l2 = ParseLog(ls);
-                            if (l2 == null)
+                            clLog entry = ParseLog(ls);
+                            if (entry == null)
                                 break;
 
-                            if (l2.Time > logtime4)
+                            if (entry.Time > logtime4)
                             {
-                                MainWnd.SetLogData(l2);
+                                MainWnd.SetLogData(entry);
                             }
 
                             Thread.Sleep(1);
