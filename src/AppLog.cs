@@ -16,7 +16,7 @@ namespace ScanServerManager
         public static bool bQuit = false;
         public static object Sync_AddLog = new object();
         public static string m_CurLogFile = "";
-        public static FileStream m_Logfs1 = null;
+        public static FileStream m_Logfs = null;
         /// <summary>
         /// MaxValue means nothing is waiting to be flushed: Now minus MaxValue is negative, so the
         /// idle check never fires.
@@ -40,17 +40,17 @@ namespace ScanServerManager
         {
             lock (Sync_AddLog)
             {
-                if (m_Logfs1 != null)
+                if (m_Logfs != null)
                 {
                     try
                     {
-                        m_Logfs1.Close();
+                        m_Logfs.Close();
                     }
                     catch (System.Exception e)
                     {
                         Trace.WriteLine("CloseLogFile Exception:" + e.Message);
                     }
-                    m_Logfs1 = null;
+                    m_Logfs = null;
                 }
             }
         }
@@ -73,28 +73,28 @@ namespace ScanServerManager
                 sb.AppendLine("================================================================================");
             }
             // Encoded before taking the lock so the time spent under the lock stays short.
-            byte[] rc = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
+            byte[] bytes = System.Text.Encoding.UTF8.GetBytes(sb.ToString());
 
             lock (Sync_AddLog)
             {
                 try
                 {
-                    if (m_Logfs1 == null)
+                    if (m_Logfs == null)
                     {
-                        m_Logfs1 = System.IO.File.Open(m_LogPath + cur_logfile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                        m_Logfs = System.IO.File.Open(m_LogPath + cur_logfile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                         m_CurLogFile = cur_logfile;
                     }
                     else if (!m_CurLogFile.Equals(cur_logfile))
                     {
-                        m_Logfs1.Flush();
-                        m_Logfs1.Close();
+                        m_Logfs.Flush();
+                        m_Logfs.Close();
                         // Cleared first, so a failed open is tried again on the next call.
-                        m_Logfs1 = null;
-                        m_Logfs1 = System.IO.File.Open(m_LogPath + cur_logfile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
+                        m_Logfs = null;
+                        m_Logfs = System.IO.File.Open(m_LogPath + cur_logfile, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
                         m_CurLogFile = cur_logfile;
                     }
 
-                    m_Logfs1.Write(rc, 0, rc.Length);
+                    m_Logfs.Write(bytes, 0, bytes.Length);
                     s_LastLogTime = DateTime.Now;
                 }
                 catch (System.Exception e)
@@ -110,9 +110,9 @@ namespace ScanServerManager
             {
                 try
                 {
-                    if (m_Logfs1 != null)
+                    if (m_Logfs != null)
                     {
-                        m_Logfs1.Flush();
+                        m_Logfs.Flush();
                         s_LastLogTime = DateTime.MaxValue;
                     }
                 }
