@@ -234,13 +234,10 @@ namespace ScanServerManager
         /// </summary>
         public void trLogReader()
         {
-            // Only entries stamped after these times are forwarded, so lines already in a log when
-            // the reader starts are read past silently. The times stay fixed, so a line that a pass
+            // Only entries stamped after this time are forwarded, so lines already in a log when
+            // the reader starts are read past silently. The time stays fixed, so a line that a pass
             // did not reach, or that the server wrote late, is still forwarded on a later pass.
-            DateTime logtime1 = DateTime.Now;
-            DateTime logtime2 = logtime1;
-            DateTime logtime3 = logtime1;
-            DateTime logtime4 = logtime1;
+            DateTime startTime = DateTime.Now;
 
             FileStream fs1 = null;
             FileStream fs2 = null;
@@ -439,7 +436,7 @@ namespace ScanServerManager
                             if (entry == null)
                                 break;
 
-                            if (entry.Time > logtime1)
+                            if (entry.Time > startTime)
                             {
                                 // MainWnd must be set before this loop starts.
                                 MainWnd.SetLogData(entry);
@@ -469,7 +466,7 @@ namespace ScanServerManager
                             if (entry == null)
                                 break;
 
-                            if (entry.Time > logtime2)
+                            if (entry.Time > startTime)
                             {
                                 MainWnd.SetLogData(entry);
                             }
@@ -499,7 +496,7 @@ namespace ScanServerManager
                             if (entry == null)
                                 break;
 
-                            if (entry.Time > logtime3)
+                            if (entry.Time > startTime)
                             {
                                 MainWnd.SetLogData(entry);
                             }
@@ -528,7 +525,7 @@ namespace ScanServerManager
                             if (entry == null)
                                 break;
 
-                            if (entry.Time > logtime4)
+                            if (entry.Time > startTime)
                             {
                                 MainWnd.SetLogData(entry);
                             }
